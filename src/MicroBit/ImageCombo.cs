@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace MicroBit
+{
+    class ImageCombo : ComboBox
+    {
+        public ImageCombo()
+        {
+            this.DrawMode = DrawMode.OwnerDrawFixed;
+        }
+    }
+}
