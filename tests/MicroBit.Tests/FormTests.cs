@@ -40,7 +40,8 @@ namespace MicroBit.Tests
             return robot;
         }
 
-        static string RobotLog(Process robot, int lines)
+        // Waits until the robot has received that many lines, ends it and returns what it received.
+        static string StopRobot(Process robot, int lines)
         {
             for (int i = 0; i < 500 && (!File.Exists("robot.log") || File.ReadAllLines("robot.log").Length < lines); i++)
             {
@@ -135,7 +136,7 @@ namespace MicroBit.Tests
             {
                 main.Show();
                 Click(main, "button4");
-                Assert.Equal(MainForm.GetCmdLine(3) + "\n", RobotLog(robot, 1));
+                Assert.Equal(MainForm.GetCmdLine(3) + "\n", StopRobot(robot, 1));
             }
         }
 
@@ -150,7 +151,7 @@ namespace MicroBit.Tests
                 grid.Rows.Add("2", "60", "60", "1000", "65280", "65280", "10");
                 grid.Rows.Add("5", "0", "0", "0", "16711680", "16711680", "10");
                 Click(parcours, "buttonExec");
-                Assert.Equal("60;60;1000;65280;65280\n0;0;0;16711680;16711680\n", RobotLog(robot, 2));
+                Assert.Equal("60;60;1000;65280;65280\n0;0;0;16711680;16711680\n", StopRobot(robot, 2));
             }
         }
 
@@ -164,7 +165,7 @@ namespace MicroBit.Tests
             port.Open();
             parcours.Close();
             Assert.False(port.IsOpen);
-            RobotLog(robot, 0);
+            StopRobot(robot, 0);
         }
 
         [Fact]
