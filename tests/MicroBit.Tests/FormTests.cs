@@ -30,11 +30,11 @@ namespace MicroBit.Tests
             Get<Button>(form, button).PerformClick();
         }
 
-        // The stand-in robot of stubs/robot.sh: a COM3 pseudo-terminal in the working folder, logging to robot.log.
+        // Starts stubs/robot.sh in the working folder (the test output folder): COM3 there, logging to robot.log.
         static Process StartRobot()
         {
             File.Delete("robot.log");
-            Process robot = Process.Start("socat", "-u pty,raw,echo=0,link=COM3 CREATE:robot.log");
+            Process robot = Process.Start("sh", "../../../../../stubs/robot.sh .");
             while (!File.Exists("COM3"))
                 Thread.Sleep(20);
             return robot;
