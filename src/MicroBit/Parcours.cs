@@ -205,8 +205,11 @@ namespace MicroBit
                     Thread.Sleep(int.Parse((string)dataGridView1[6, i].Value));
                     
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Zeile " + (i + 1) + ": " + ex.GetBaseException().Message, "Parcours");
+                    break;
+                }
 
                 i++;
             }
@@ -240,17 +243,17 @@ namespace MicroBit
 
         private void buttonLoadSeq_Click(object sender, EventArgs e)
         {
+            if (openFileDialog1.ShowDialog() != DialogResult.OK)
+                return;
             dataGridView1.CellValueChanged -= new DataGridViewCellEventHandler(dataGridView1_CellValueChanged);
-            dataGridView1.Rows.Clear();
             if (!checkBox1.Checked)
             {
+                dataGridView1.Rows.Clear();
                 cmdList.Clear();
             }
-            if (openFileDialog1.ShowDialog() == DialogResult.OK)
-            {
-                cmdList.AddRange(readParcours(openFileDialog1.FileName));
-            }
-            for (int i = 0; i < cmdList.Count; i++)
+            int first = cmdList.Count;
+            cmdList.AddRange(readParcours(openFileDialog1.FileName));
+            for (int i = first; i < cmdList.Count; i++)
             {
                 command c = cmdList[i];
                 dataGridView1.Rows.Add(1);
@@ -294,8 +297,10 @@ namespace MicroBit
             {
                 ls = (List<command>)serializer.Deserialize(fileStream);
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Parcours");
+            }
             fileStream.Close();
             return ls;
         }
@@ -323,7 +328,8 @@ namespace MicroBit
         {
             foreach (DataGridViewRow r in dataGridView1.SelectedRows)
             {
-                dataGridView1.Rows.RemoveAt(r.Index);
+                if (!r.IsNewRow)
+                    dataGridView1.Rows.RemoveAt(r.Index);
             }
         }
 

@@ -152,6 +152,8 @@ namespace MicroBit.Tests
                 grid.Rows.Add("5", "0", "0", "0", "16711680", "16711680", "10");
                 Click(parcours, "buttonExec");
                 Assert.Equal("60;60;1000;65280;65280\n0;0;0;16711680;16711680\n", StopRobot(robot, 2));
+
+                Assert.Equal(1, AnswerDialogs(() => parcours.Play(null), true));
             }
         }
 
@@ -203,6 +205,21 @@ namespace MicroBit.Tests
 
                 Call(parcours, "saveParcours", commands, "parcours.xml");
                 Assert.Equal(commands, (List<Parcours.command>)Call(parcours, "readParcours", "parcours.xml"));
+
+                parcours.Show();
+                DataGridView grid = Get<DataGridView>(parcours, "dataGridView1");
+                grid.Rows.Add(null, null, null, null, null, null, null, "unsaved");
+                Get<CheckBox>(parcours, "checkBox1").Checked = true;
+                Get<OpenFileDialog>(parcours, "openFileDialog1").FileName = Path.GetFullPath("parcours.xml");
+                Assert.Equal(1, AnswerDialogs(() => Click(parcours, "buttonLoadSeq"), true));
+                Assert.Equal(new object[] { "unsaved", null, null }, Comments(grid));
+
+                Assert.Equal(1, AnswerDialogs(() => Click(parcours, "buttonLoadSeq"), false));
+                Assert.Equal(3, grid.Rows.Count - 1);
+
+                File.WriteAllText("other.xml", "<CuteBotSettings />");
+                Get<OpenFileDialog>(parcours, "openFileDialog1").FileName = Path.GetFullPath("other.xml");
+                Assert.Equal(2, AnswerDialogs(() => Click(parcours, "buttonLoadSeq"), true));
             }
         }
 
@@ -230,6 +247,30 @@ namespace MicroBit.Tests
                 Click(parcours, "buttonErase");
                 Assert.Equal(1, grid.Rows.Count);
             }
+        }
+
+        // Runs the action, answers each modal window it opens with OK or Cancel, and counts them.
+        static int AnswerDialogs(Action action, bool ok)
+        {
+            int answered = 0;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (f.Modal)
+                    {
+                        answered++;
+                        if (ok)
+                            f.AcceptButton.PerformClick();
+                        else
+                            f.Close();
+                        return;
+                    }
+            };
+            timer.Start();
+            action();
+            timer.Stop();
+            return answered;
         }
 
         static object[] Comments(DataGridView grid)
