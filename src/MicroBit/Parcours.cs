@@ -12,7 +12,7 @@ namespace MicroBit
 {
     public class Parcours : System.Windows.Forms.Form
     {
-        private MainForm _value;
+        private MainForm _mainForm;
         public List<command> cmdList;
 
         private System.Windows.Forms.DataGridView dataGridView1;
@@ -43,9 +43,9 @@ namespace MicroBit
             public string comment;
         }
 
-        public Parcours(MainForm value)
+        public Parcours(MainForm mainForm)
         {
-            _value = value;
+            _mainForm = mainForm;
             InitializeComponent();
             cmdList = new List<command>();
             DataGridViewComboBoxColumn colFn = new DataGridViewComboBoxColumn();
@@ -104,7 +104,7 @@ namespace MicroBit
 
 
 
-            if (_value.Moves.Count != 0)
+            if (_mainForm.Moves.Count != 0)
             {
                 fillGridView();
             }
@@ -155,10 +155,10 @@ namespace MicroBit
 
         private void fillGridView() 
         {
-            for (int i = 0; i < _value.Moves.Count; i++)
+            for (int i = 0; i < _mainForm.Moves.Count; i++)
             {
                 MainForm.moveItem lv = new MainForm.moveItem();
-                lv = _value.Moves[i];
+                lv = _mainForm.Moves[i];
                 dataGridView1.Rows.Add(1);
 
                 dataGridView1[0, dataGridView1.Rows.Count - 2].Value = (lv.step+1).ToString();
