@@ -157,14 +157,13 @@ namespace MicroBit
         {
             for (int i = 0; i < _mainForm.Moves.Count; i++)
             {
-                MainForm.moveItem lv = new MainForm.moveItem();
-                lv = _mainForm.Moves[i];
+                MainForm.moveItem move = _mainForm.Moves[i];
                 dataGridView1.Rows.Add(1);
 
-                dataGridView1[0, dataGridView1.Rows.Count - 2].Value = (lv.step+1).ToString();
+                dataGridView1[0, dataGridView1.Rows.Count - 2].Value = (move.step+1).ToString();
                 
-                dataGridView1[6, dataGridView1.Rows.Count - 2].Value = lv.duration.ToString();
-                fillDetails(lv.step + 1, dataGridView1.Rows.Count - 2);
+                dataGridView1[6, dataGridView1.Rows.Count - 2].Value = move.duration.ToString();
+                fillDetails(move.step + 1, dataGridView1.Rows.Count - 2);
                 
             }
         }
