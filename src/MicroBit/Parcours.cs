@@ -68,8 +68,8 @@ namespace MicroBit
             DataGridViewTextBoxColumn colRightEngine = new DataGridViewTextBoxColumn();
             colRightEngine.HeaderText = "M r";
 
-            DataGridViewTextBoxColumn colDuration = new DataGridViewTextBoxColumn();
-            colDuration.HeaderText = "Dur";
+            DataGridViewTextBoxColumn colTimeout = new DataGridViewTextBoxColumn();
+            colTimeout.HeaderText = "Dur";
 
             DataGridViewTextBoxColumn colLeftRGB = new DataGridViewTextBoxColumn();
             colLeftRGB.HeaderText = "C l";
@@ -77,9 +77,9 @@ namespace MicroBit
             DataGridViewTextBoxColumn colRightRGB = new DataGridViewTextBoxColumn();
             colRightRGB.HeaderText = "C r";
 
-            DataGridViewTextBoxColumn colAction = new DataGridViewTextBoxColumn();
-            colAction.HeaderText = "Dauer";
-            colAction.Name = "txtDuration";
+            DataGridViewTextBoxColumn colDuration = new DataGridViewTextBoxColumn();
+            colDuration.HeaderText = "Dauer";
+            colDuration.Name = "txtDuration";
 
             
             
@@ -90,10 +90,10 @@ namespace MicroBit
             dataGridView1.Columns.Add(colFn);
             dataGridView1.Columns.Add(colLeftEngine);
             dataGridView1.Columns.Add(colRightEngine);
-            dataGridView1.Columns.Add(colDuration);
+            dataGridView1.Columns.Add(colTimeout);
             dataGridView1.Columns.Add(colLeftRGB);
             dataGridView1.Columns.Add(colRightRGB);
-            dataGridView1.Columns.Add(colAction);
+            dataGridView1.Columns.Add(colDuration);
             dataGridView1.Columns.Add(colComment);
             for (int i = 0; i < 4; i++)     
                 dataGridView1.Columns[i].Width = 30;
